@@ -1,0 +1,10 @@
+namespace NorlaTix.Entities
+{
+    /// <summary>
+    /// Tipos de almacenamiento.
+    /// </summary>
+    public enum StorageType
+    {
+        FileSystem
+    }
+}
