@@ -72,7 +72,7 @@ namespace SqlServer
                         else if (type == 0x10)
                             LoginAck(answer);
                         else if (type == 0x01)
-                            Execute(answer, Encoding.Unicode.GetString(message, BitConverter.ToInt32(message), message.Length - BitConverter.ToInt32(message)));
+                            Execute(answer, Encoding.Unicode.GetString(message.AsSpan(BitConverter.ToInt32(message))));
                         Send(stream, ((MemoryStream)answer.BaseStream).ToArray());
                     }
                 }
