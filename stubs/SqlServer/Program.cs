@@ -1,5 +1,5 @@
 // Stand-in for Microsoft SQL Server: a small TDS server that the real System.Data.SqlClient talks to.
-// It answers prelogin (no encryption), login and SQL batches, and runs every batch in one in-memory SQLite database.
+// It answers prelogin (no encryption), login, SQL batches and sp_executesql calls, and runs each in one in-memory SQLite database.
 using Microsoft.Data.Sqlite;
 using System.Net;
 using System.Net.Sockets;
@@ -72,7 +72,9 @@ namespace SqlServer
                         else if (type == 0x10)
                             LoginAck(answer);
                         else if (type == 0x01)
-                            Execute(answer, Encoding.Unicode.GetString(message.AsSpan(BitConverter.ToInt32(message))));
+                            Execute(answer, Encoding.Unicode.GetString(message.AsSpan(BitConverter.ToInt32(message))), []);
+                        else if (type == 0x03)
+                            ExecuteSql(answer, message);
                         Send(stream, ((MemoryStream)answer.BaseStream).ToArray());
                     }
                 }
@@ -123,6 +125,7 @@ namespace SqlServer
 
         private static void LoginAck(BinaryWriter answer)
         {
+            Token(answer, 0xE3, token => token.Write(new byte[] { 7, 5, 9, 4, 0xD0, 0, 0x34, 0 }));
             Token(answer, 0xAD, token =>
             {
                 token.Write((byte)1);
@@ -134,9 +137,40 @@ namespace SqlServer
         }
 
         /// <summary>
+        /// Lee una llamada a sp_executesql (tras ALL_HEADERS, 0xFFFF, el ProcID y las opciones: texto, declaración y parámetros NVARCHAR o INTN) y la ejecuta.
+        /// </summary>
+        private void ExecuteSql(BinaryWriter answer, byte[] message)
+        {
+            var reader = new BinaryReader(new MemoryStream(message));
+            reader.BaseStream.Position = BitConverter.ToInt32(message) + 6;
+            var values = new List<SqliteParameter>();
+            while (reader.BaseStream.Position < message.Length)
+            {
+                var name = Encoding.Unicode.GetString(reader.ReadBytes(reader.ReadByte() * 2));
+                reader.ReadByte();
+                object value;
+                if (reader.ReadByte() == 0xE7)
+                {
+                    reader.ReadBytes(7);
+                    var length = reader.ReadUInt16();
+                    value = length == 0xFFFF ? DBNull.Value : Encoding.Unicode.GetString(reader.ReadBytes(length));
+                }
+                else
+                {
+                    reader.ReadByte();
+                    var bytes = reader.ReadBytes(reader.ReadByte());
+                    value = bytes.Length == 0 ? DBNull.Value : bytes.Length == 4 ? BitConverter.ToInt32(bytes) : BitConverter.ToInt64(bytes);
+                }
+                values.Add(new SqliteParameter(name, value));
+            }
+
+            Execute(answer, (string)values[0].Value, values.Skip(2));
+        }
+
+        /// <summary>
         /// Ejecuta el batch en SQLite y escribe filas, filas afectadas o el error.
         /// </summary>
-        private void Execute(BinaryWriter answer, string query)
+        private void Execute(BinaryWriter answer, string query, IEnumerable<SqliteParameter> parameters)
         {
             query = Regex.Replace(query, @"^\s*SELECT\s+TOP\s+(\d+)\s+(.*)$", "SELECT $2 LIMIT $1", RegexOptions.IgnoreCase | RegexOptions.Singleline);
             query = Regex.Replace(query, @"^\s*DELETE\s+(?!FROM\s)(\S+)\s+WHERE\b", "DELETE FROM $1 WHERE", RegexOptions.IgnoreCase);
@@ -145,6 +179,7 @@ namespace SqlServer
                 try
                 {
                     using var command = new SqliteCommand(query, _database);
+                    command.Parameters.AddRange(parameters);
                     using var reader = command.ExecuteReader();
                     if (reader.FieldCount == 0)
                     {

@@ -50,6 +50,12 @@ namespace CloudStorage.Tests
 
             Assert.Equal("uno", File.ReadAllText(Path.Combine(_root, "libro7", "doc1.txt")));
             Assert.Equal(1, CountRows("NUM_DOC>0 AND DocumentId=1 AND USUARIO='ana' AND ContainerName='libro7'"));
+
+            var quoted = NewDocument(9, "nueve");
+            quoted.FileName = "l'acta.txt";
+            _storage.SaveDocument(quoted);
+
+            Assert.Equal("l'acta.txt", _storage.GetDocument(FilterOf(9)).FileName);
         }
 
         [Fact]

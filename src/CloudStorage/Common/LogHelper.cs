@@ -62,9 +62,9 @@ namespace NorlaTix.Common
         /// <param name="connection">Almacenamiento a utilizar.</param>
         internal void Register(Document document, DocumentConnection connection)
         {
-            var insertQuery =
-                string.Format(Properties.Resources.InsertStorageFile,
-                    document.LogTableName,
+            var insertCommand = new SqlCommand(string.Format(Properties.Resources.InsertStorageFile, document.LogTableName));
+            var values = new object[]
+                {
                     document.UserName,
                     document.FileName,
                     document.BookId,
@@ -78,12 +78,16 @@ namespace NorlaTix.Common
                     document.BookSection,
                     document.FolderOrTable,
                     document.NumericId,
-                    document.StringId);
+                    document.StringId
+                };
+
+            for (var i = 0; i < values.Length; i++)
+                insertCommand.Parameters.AddWithValue("@p" + (i + 1), values[i] ?? string.Empty);
 
             if (_transaction is null)
-                SqlHelper.ExecuteNonQuery(insertQuery, _connectionString);
+                SqlHelper.ExecuteScalar(insertCommand, _connectionString);
             else
-                SqlHelper.ExecuteNonQuery(insertQuery, _transaction);
+                SqlHelper.ExecuteScalar(insertCommand, _transaction);
         }
 
         /// <summary>

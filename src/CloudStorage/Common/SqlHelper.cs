@@ -182,6 +182,30 @@ namespace NorlaTix.Common
         /// <summary>
         /// Ejecuta un comando en SQL
         /// </summary>
+        /// <param name="command">Command.</param>
+        /// <param name="transaction">Transaction.</param>
+        public static object ExecuteScalar(SqlCommand command, SqlTransaction transaction)
+        {
+            try
+            {
+                ValidateParameters(command?.CommandText, transaction);
+
+                command.Connection = transaction.Connection;
+                command.Transaction = transaction;
+                command.CommandTimeout = 999;
+                return command.ExecuteScalar();
+            }
+            catch (Exception ex)
+            {
+                var message = "Error: " + ex.Message + " - ExecuteScalar";
+                Console.WriteLine(message);
+                throw new Exception(message);
+            }
+        }
+
+        /// <summary>
+        /// Ejecuta un comando en SQL
+        /// </summary>
         /// <param name="query">Query.</param>
         /// <param name="transaction">Transaction.</param>
         public static object ExecuteScalar(string query, SqlTransaction transaction)
