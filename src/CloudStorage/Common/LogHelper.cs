@@ -168,14 +168,14 @@ namespace NorlaTix.Common
             var query =
                 $"SELECT TOP 1 NUM_DOC FROM {filter.LogTableName} where NUM_DOC>0 {GetFilterString(filter)}";
 
-            var exists =
+            var numDoc =
                 _transaction is null
                 ? SqlHelper.ExecuteScalar(query, _connectionString)
                 : SqlHelper.ExecuteScalar(query, _transaction);
 
-            int.TryParse(exists?.ToString(), out var existsValue);
+            int.TryParse(numDoc?.ToString(), out var numDocValue);
 
-            return existsValue > 0;
+            return numDocValue > 0;
         }
 
         /// <summary>
